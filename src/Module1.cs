@@ -31,7 +31,7 @@ internal partial class Module1
     internal static b.Progress initializedPerAppDomain;
 
     [FixedAddressValueType]
-    internal static unsafe /* unmanaged */ delegate*<void>* __onexitend_app_domain;
+    internal static unsafe /* unmanaged */ void* __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal static unsafe /* unmanaged */ void* lockHandle;
@@ -43,7 +43,7 @@ internal partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe /* unmanaged */ delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe /* unmanaged */ void* __onexitbegin_app_domain;
 
     [DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -62,8 +62,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "msvcrt.dll",
+        EntryPoint = "malloc",
         CallingConvention = CallingConvention.Cdecl,
         SetLastError = true
     )]
@@ -74,8 +74,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "setupapi.dll",
+        EntryPoint = "SetupDiGetDeviceInterfaceDetailW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -92,8 +92,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "setupapi.dll",
+        EntryPoint = "SetupDiGetClassDevsW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -107,8 +107,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "lstrcmpW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -120,8 +120,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetIndexedString",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -135,8 +135,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "msvcrt.dll",
+        EntryPoint = "free",
         CallingConvention = CallingConvention.Cdecl,
         SetLastError = true
     )]
@@ -147,8 +147,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "GetOverlappedResult",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -162,8 +162,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetProductString",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -176,8 +176,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "CloseHandle",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -188,8 +188,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "SetEvent",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -200,8 +200,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetAttributes",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -213,8 +213,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetNumInputBuffers",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -226,8 +226,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "GetLastError",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -236,8 +236,8 @@ internal partial class Module1
     internal static extern /* uint */ uint GetLastError();
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetManufacturerString",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -250,8 +250,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "CreateEventW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -265,8 +265,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetConfiguration",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -279,8 +279,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetMsGenreDescriptor",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -293,8 +293,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "CreateFileW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -311,8 +311,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "WaitForSingleObject",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -324,8 +324,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_FlushQueue",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -336,8 +336,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_SetConfiguration",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -350,8 +350,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_SetOutputReport",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -364,8 +364,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetPreparsedData",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -377,8 +377,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_FreePreparsedData",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -389,8 +389,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_SetFeature",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -403,8 +403,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetPhysicalDescriptor",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -417,8 +417,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "WriteFile",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -433,8 +433,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "lstrlenW",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -445,8 +445,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetFeature",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -459,8 +459,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_SetNumInputBuffers",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -472,8 +472,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetHidGuid",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -484,8 +484,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "setupapi.dll",
+        EntryPoint = "SetupDiEnumDeviceInterfaces",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -500,8 +500,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetSerialNumberString",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -514,8 +514,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "hid.dll",
+        EntryPoint = "HidD_GetInputReport",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -528,8 +528,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "setupapi.dll",
+        EntryPoint = "SetupDiDestroyDeviceInfoList",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -540,8 +540,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "ReadFile",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -562,8 +562,8 @@ internal partial class Module1
     internal static extern unsafe void* _getFiberPtrId();
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "msvcrt.dll",
+        EntryPoint = "_cexit",
         CallingConvention = CallingConvention.Cdecl,
         SetLastError = true
     )]
@@ -572,8 +572,8 @@ internal partial class Module1
     internal static extern void _cexit();
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "KERNEL32.dll",
+        EntryPoint = "Sleep",
         CallingConvention = CallingConvention.StdCall,
         SetLastError = true
     )]
@@ -584,8 +584,8 @@ internal partial class Module1
     );
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "msvcrt.dll",
+        EntryPoint = "abort",
         CallingConvention = CallingConvention.Cdecl,
         SetLastError = true
     )]
@@ -600,8 +600,8 @@ internal partial class Module1
     internal static extern void __security_init_cookie();
 
     [DllImport(
-        "",
-        EntryPoint = "",
+        "vcruntime140.dll",
+        EntryPoint = "__FrameUnwindFilter",
         CallingConvention = CallingConvention.Cdecl,
         SetLastError = true
     )]
@@ -1282,8 +1282,8 @@ internal partial class Module1
     internal static unsafe int _atexit_helper(
         /* void */ delegate*<void> func,
         /* uint* */ uint* __pexit_list_size,
-        /* void ( __cdecl * const * __ponexitend_e )(void) */ delegate*<void>** __ponexitend_e,
-        /* void ( __cdecl * const * __ponexitbegin_e )(void) */ delegate*<void>**
+        /* void ( __cdecl * const * __ponexitend_e )(void) */ void** __ponexitend_e,
+        /* void ( __cdecl * const * __ponexitbegin_e )(void) */ void**
             __ponexitbegin_e
     )
     {
@@ -1304,8 +1304,8 @@ internal partial class Module1
                     // The list bounds are kept encoded and are decoded only while the lock is
                     // held. They are re-encoded below after the new entry is appended, so the
                     // stored pair never points at a freed block.
-                    delegate*<void>* begin = (delegate*<void>*)DecodePointer(*__ponexitbegin_e);
-                    delegate*<void>* end = (delegate*<void>*)DecodePointer(*__ponexitend_e);
+                    void** begin = (void**)DecodePointer(*__ponexitbegin_e);
+                    void** end = (void**)DecodePointer(*__ponexitend_e);
                     // used is the byte distance between end and begin. It is measured before any
                     // reallocation so that end can be placed again at the same offset.
                     int used = (int)((nint)end - (nint)begin);
@@ -1326,8 +1326,8 @@ internal partial class Module1
                             IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(bytes + growBytes)));
                             // end is rebuilt from the saved byte offset because ReAllocHGlobal may
                             // move the block, which leaves the old begin and end pointers stale.
-                            end = (delegate*<void>*)((nint)block.ToPointer() + used);
-                            begin = (delegate*<void>*)block.ToPointer();
+                            end = (void**)((nint)block.ToPointer() + used);
+                            begin = (void**)block.ToPointer();
                             uint count = *__pexit_list_size;
                             // This slot increment must stay in step with growBytes above
                             // (growBytes / 4). If the two disagree, the recorded size no longer
@@ -1337,22 +1337,21 @@ internal partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            // If the large growth fails, it retries with only 8 extra bytes. The
-                            // size is then raised by 4 slots, which is more than the 2 slots those
-                            // 8 bytes hold at 4 bytes each.
+                            // If the large growth fails, it retries with only 8 extra bytes, and
+                            // the size is raised by the 2 slots those 8 bytes hold.
                             IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4 + 8)));
                             // Moves end by the same distance the block moved, so it keeps its
                             // offset from begin.
-                            end = (delegate*<void>*)((nint)block.ToPointer() - (nint)begin + (nint)end);
-                            begin = (delegate*<void>*)block.ToPointer();
-                            *__pexit_list_size += 4;
+                            end = (void**)((nint)block.ToPointer() - (nint)begin + (nint)end);
+                            begin = (void**)block.ToPointer();
+                            *__pexit_list_size += 2;
                         }
                     }
                     *end = func;
                     end++;
                     registered = func;
-                    *__ponexitbegin_e = (delegate*<void>*)EncodePointer(begin);
-                    *__ponexitend_e = (delegate*<void>*)EncodePointer(end);
+                    *__ponexitbegin_e = (void*)EncodePointer(begin);
+                    *__ponexitend_e = (void*)EncodePointer(end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1381,7 +1380,7 @@ internal partial class Module1
             IntPtr value = Marshal.AllocHGlobal(128);
             // The initial list is 128 bytes, which holds 32 four-byte slots. Begin and end start
             // at the same place, meaning the list is empty, and both are stored encoded.
-            ck = (delegate*<void>*)EncodePointer(value.ToPointer());
+            ck = (void*)EncodePointer(value.ToPointer());
             co = ck;
             cl = 32U;
             // Returns 1 only when the lock was initialized; otherwise it returns 0 and the list
@@ -1399,7 +1398,7 @@ internal partial class Module1
         if (InitializeLock() == flag)
         {
             IntPtr value = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(value.ToPointer());
+            __onexitbegin_app_domain = (void*)EncodePointer(value.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32U;
         }
