@@ -894,8 +894,7 @@ internal partial class Module1
     {
         // Builds the Guid field by field from the native GUID layout: a 4-byte Data1 at offset 0,
         // 2-byte Data2 and Data3 at offsets 4 and 6, and 8 single bytes at offsets 8 to 15.
-        Guid g = new Guid(*(uint*)p0, *(ushort*)((nint)p0 + 4), *(ushort*)((nint)p0 + 6), *(byte*)((nint)p0 + 8), *(byte*)((nint)p0 + 9), *(byte*)((nint)p0 + 10), *(byte*)((nint)p0 + 11), *(byte*)((nint)p0 + 12), *(byte*)((nint)p0 + 13), *(byte*)((nint)p0 + 14), *(byte*)((nint)p0 + 15));
-        return g;
+        return new Guid(*(uint*)p0, *(ushort*)((nint)p0 + 4), *(ushort*)((nint)p0 + 6), *(byte*)((nint)p0 + 8), *(byte*)((nint)p0 + 9), *(byte*)((nint)p0 + 10), *(byte*)((nint)p0 + 11), *(byte*)((nint)p0 + 12), *(byte*)((nint)p0 + 13), *(byte*)((nint)p0 + 14), *(byte*)((nint)p0 + 15));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -930,8 +929,7 @@ internal partial class Module1
 
     internal static void ResetInitialized()
     {
-        int num = 0;
-        initialized = num;
+        initialized = 0;
     }
 
     internal static void ResetUninitialized()
@@ -1123,8 +1121,7 @@ internal partial class Module1
         // The slot at t holds a GCHandle value stored as a 32-bit int, so this round-trip only
         // works where handle values fit in 32 bits.
         GCHandle handle = (GCHandle)new IntPtr(*(int*)t);
-        string target = (string)handle.Target;
-        return target;
+        return (string)handle.Target;
     }
 
     [DebuggerStepThrough]
@@ -1287,7 +1284,6 @@ internal partial class Module1
             __ponexitbegin_e
     )
     {
-        bool defaultAppDomain = true;
         delegate*<void> registered = null;
         if (func == null)
         {
@@ -1295,7 +1291,7 @@ internal partial class Module1
         }
         // If the lock object does not exist, nothing is registered and the method falls through to
         // return -1.
-        if (TryEnterLock() == defaultAppDomain)
+        if (TryEnterLock())
         {
             try
             {
@@ -1373,9 +1369,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             IntPtr value = Marshal.AllocHGlobal(128);
             // The initial list is 128 bytes, which holds 32 four-byte slots. Begin and end start
@@ -1394,8 +1389,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             IntPtr value = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (void*)EncodePointer(value.ToPointer());
