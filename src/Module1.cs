@@ -1163,11 +1163,11 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe System.ValueType GetLockHandle()
+    internal static unsafe ValueType GetLockHandle()
     {
         // Returns a boxed GCHandle built from the raw pointer, or null when no lock handle has
         // been set.
-        return lockHandle != null ? (ValueType)(object)((GCHandle)new IntPtr(lockHandle)) : (ValueType)null;
+        return lockHandle != null ? (ValueType)(GCHandle)new IntPtr(lockHandle) : null;
     }
 
     [SecurityCritical]
@@ -1177,7 +1177,7 @@ internal partial class Module1
     )
     {
         // The raw handle is cleared before eg stores the new lock object.
-        lockHandle = (void*)0;
+        lockHandle = null;
         eg(obj);
     }
 
@@ -1346,8 +1346,8 @@ internal partial class Module1
                     *end = func;
                     end++;
                     registered = func;
-                    *__ponexitbegin_e = (void*)EncodePointer(begin);
-                    *__ponexitend_e = (void*)EncodePointer(end);
+                    *__ponexitbegin_e = EncodePointer(begin);
+                    *__ponexitend_e = EncodePointer(end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1375,7 +1375,7 @@ internal partial class Module1
             IntPtr value = Marshal.AllocHGlobal(128);
             // The initial list is 128 bytes, which holds 32 four-byte slots. Begin and end start
             // at the same place, meaning the list is empty, and both are stored encoded.
-            ck = (void*)EncodePointer(value.ToPointer());
+            ck = EncodePointer(value.ToPointer());
             co = ck;
             cl = 32U;
             // Returns 1 only when the lock was initialized; otherwise it returns 0 and the list
@@ -1392,7 +1392,7 @@ internal partial class Module1
         if (InitializeLock())
         {
             IntPtr value = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (void*)EncodePointer(value.ToPointer());
+            __onexitbegin_app_domain = EncodePointer(value.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32U;
         }
@@ -1415,7 +1415,7 @@ internal partial class Module1
         ModuleHandle moduleHandle = GetThisModuleHandle();
         // The function-pointer value actually carries a metadata token, which is resolved against
         // this module to get the real entry point.
-        RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)(void*)methodToken);
+        RuntimeMethodHandle runtimeMethodHandle = moduleHandle.ResolveMethodHandle((int)methodToken);
         IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
         return (delegate*<void*>)functionPointer.ToPointer();
     }

@@ -96,7 +96,7 @@ public unsafe class ModuleTests
     public void AMethodTokenResolvesToAPointerThatCallsTheMethod()
     {
         int token = typeof(Module1).GetMethod("GetThisModuleHandle", BindingFlags.Static | BindingFlags.NonPublic).MetadataToken;
-        var method = (delegate*<ModuleHandle>)Module1.ResolveMethodPointer((delegate*<void*>)(void*)token);
+        var method = (delegate*<ModuleHandle>)Module1.ResolveMethodPointer((delegate*<void*>)token);
         Assert.Equal(typeof(Module1).Module.ModuleHandle, method());
     }
 }
