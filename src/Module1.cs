@@ -944,22 +944,22 @@ internal partial class Module1
 
     internal static void ResetInitializedPerAppDomain()
     {
-        initializedPerAppDomain = (b.Progress)0;
+        initializedPerAppDomain = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedPerProcess()
     {
-        initializedPerProcess = (b.Progress)0;
+        initializedPerProcess = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedVtables()
     {
-        initializedVtables = (b.Progress)0;
+        initializedVtables = b.Progress.NotStarted;
     }
 
     internal static void ResetInitializedNative()
     {
-        initializedNative = (b.Progress)0;
+        initializedNative = b.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
