@@ -910,7 +910,6 @@ internal partial class Module1
     )
     {
         // A no-op callback. It does nothing but return 0.
-        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
